@@ -99,7 +99,7 @@ namespace LanleVo.LuckyBlocks
             {
                 // Only players this client owns are tested, so each client applies slips just to
                 // its own drivers.
-                if (p == null || p.type != PlayerData.PlayerType.Player || !p.IsOwner) continue;
+                if (p == null || p.type != PlayerData.PlayerType.Local || !p.IsOwner) continue;
                 if (p.controller == null || !p.controller.OnGround) continue;
                 var at = p.controller.sphereRigidbody.position;
                 foreach (var pat in Pats)

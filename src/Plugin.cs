@@ -102,9 +102,9 @@ namespace LanleVo.LuckyBlocks
                 StartCoroutine(CardShot.Capture());
             if (GrantHotkey.Value && Rounds.IsRacing && UnityEngine.InputSystem.Keyboard.current?.f8Key.wasPressedThisFrame == true)
             {
-                // Any local Human car will do - a warm-up round may not have a test player yet.
+                // Any local car will do - a warm-up round may not have a test player yet.
                 foreach (var p in Game.GameManager.Players ?? new List<Player.PlayerData>())
-                    if (p != null && p.type == Player.PlayerData.PlayerType.Human && p.IsOwner)
+                    if (p != null && p.type == Player.PlayerData.PlayerType.Local && p.IsOwner)
                     {
                         // Re-reads the config file first, so an edited ForcePowerUp takes effect
                         // on the next press without a restart.
