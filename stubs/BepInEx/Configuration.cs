@@ -94,6 +94,8 @@ namespace BepInEx.Configuration
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         private readonly BepInPlugin _owner;
+        /// <summary>The values the file held when it was first bound or last reloaded.</summary>
+        private Dictionary<(string, string), string> _saved;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -110,8 +112,8 @@ namespace BepInEx.Configuration
         {
             if (_entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> existing) return existing;
             var entry = new ConfigEntry<T>(this) { Section = section, Key = key, Description = configDescription, DefaultBoxed = defaultValue };
-            Dictionary<(string, string), string> saved = ReadFile();
-            entry.Boxed = saved.TryGetValue((section, key), out string text) && TryRead(text, typeof(T), out object v) ? v : defaultValue;
+            _saved ??= ReadFile();
+            entry.Boxed = _saved.TryGetValue((section, key), out string text) && TryRead(text, typeof(T), out object v) ? v : defaultValue;
             _entries.Add(entry);
             Save();
             return entry;
@@ -120,9 +122,9 @@ namespace BepInEx.Configuration
         /// <summary>Reads the file again: each bound entry takes the value the file holds now.</summary>
         public void Reload()
         {
-            Dictionary<(string, string), string> saved = ReadFile();
+            _saved = ReadFile();
             foreach (ConfigEntryBase e in _entries)
-                if (saved.TryGetValue((e.Section, e.Key), out string text) && TryRead(text, e.SettingType, out object v))
+                if (_saved.TryGetValue((e.Section, e.Key), out string text) && TryRead(text, e.SettingType, out object v))
                     e.Boxed = v;
         }
 
