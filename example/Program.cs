@@ -47,11 +47,15 @@ namespace LuckyBlocks.Example
             s.Press(args);
 
             float t = 0f;
-            bool bobSent = false, trapped = false;
+            bool aliceStopped = false, bobSent = false, trapped = false;
             void Race()
             {
                 t += 1f / 60f;
-                if (alice.sphereRigidbody.position.z >= 30f && alice.sphereRigidbody.velocity.z > 0f) alice.sphereRigidbody.velocity = Vector3.zero;
+                if (!aliceStopped && alice.sphereRigidbody.position.z >= 30f)
+                {
+                    aliceStopped = true;
+                    alice.sphereRigidbody.velocity = Vector3.zero;
+                }
                 if (!bobSent && t >= 6f)
                 {
                     bobSent = true;
