@@ -75,7 +75,7 @@ namespace LuckyBlocks.Example
             om.SetActive(true);
 
             s.AddPlayer("Alice", 0, owned: true, new Vector3(0f, 0.5f, 5f), withCameras ? new Rect(0f, 0f, 0.5f, 1f) : (Rect?)null);
-            s.AddPlayer("Bob", 1, owned: true, new Vector3(0f, 0.5f, -10f), withCameras ? new Rect(0.5f, 0f, 0.5f, 1f) : (Rect?)null);
+            s.AddPlayer("Bob", 1, owned: true, new Vector3(0f, 0.5f, -14f), withCameras ? new Rect(0.5f, 0f, 0.5f, 1f) : (Rect?)null);
             s.AddPlayer("Remote", 2, owned: false, new Vector3(12f, 0.5f, 0f), null);
             return s;
         }
@@ -238,6 +238,9 @@ namespace LuckyBlocks.Example
         {
             for (float t = 0f; t < seconds - 1e-4f; t += 1f / 60f)
             {
+                // The ground is flat at y 0: each car's floor point stays under it.
+                foreach (PlayerData p in Players)
+                    p.controller.FloorPos = p.controller.sphereRigidbody.position - new Vector3(0f, p.controller.sphereCollider.radius, 0f);
                 EngineHost.Step(1f / 60f);
                 each?.Invoke();
             }
@@ -298,8 +301,11 @@ namespace LuckyBlocks.Example
             return shown;
         }
 
+        /// <summary>The session ends: the round goes back to the lobby and everything built is destroyed.</summary>
         public void Dispose()
         {
+            SetState(GameManager.GameState.Lobby);
+            EngineHost.Step();
             foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
             foreach (Obstacle o in Placed) UnityEngine.Object.Destroy(o.gameObject);
             Network.Shutdown();
