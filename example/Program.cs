@@ -70,7 +70,7 @@ namespace LuckyBlocks.Example
                 if (pivot != null && Math.Abs(t - 1.2f) < 0.008f) Console.WriteLine($"Block shown before pickup: {pivot.gameObject.activeInHierarchy}");
                 if (pivot != null && Math.Abs(t - 2.0f) < 0.008f) Console.WriteLine($"Block shown after pickup: {pivot.gameObject.activeInHierarchy}");
                 if (pivot != null && Math.Abs(t - 5.6f) < 0.008f) Console.WriteLine($"Block shown after RespawnSeconds: {pivot.gameObject.activeInHierarchy}");
-                if (Math.Abs(t - 1.5f) < 0.008f) s.HudTexts("banner rolling");
+                if (Math.Abs(t - 1.4f) < 0.008f || Math.Abs(t - 1.6f) < 0.008f || Math.Abs(t - 1.8f) < 0.008f) s.HudTexts("banner rolling");
                 if (Math.Abs(t - 2.4f) < 0.008f)
                 {
                     s.HudTexts("prize shown");
