@@ -24,14 +24,6 @@ namespace Unity.Collections
             _items = (T[])array.Clone();
         }
 
-        public int Length => _items?.Length ?? 0;
-
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
-
         public T[] ToArray() => (T[])_items.Clone();
 
         public void Dispose() => _items = null;

@@ -22,13 +22,11 @@ namespace UnityEngine
 
     public class Object
     {
-        private static int _nextId;
         /// <summary>Every object not yet destroyed, in creation order.</summary>
         internal static readonly List<Object> Live = new List<Object>();
 
         private string _name = "";
         internal bool Destroyed;
-        private int _id = ++_nextId;
 
         public Object()
         {
@@ -42,8 +40,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -103,7 +99,6 @@ namespace UnityEngine
 
         internal void Register()
         {
-            _id = ++_nextId;
             Destroyed = false;
             Live.Add(this);
         }

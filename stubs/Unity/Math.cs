@@ -102,7 +102,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b)
             => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
@@ -258,8 +257,6 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
     public struct Rect

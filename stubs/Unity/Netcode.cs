@@ -39,8 +39,6 @@ namespace Unity.Netcode
             _state = new ByteCursor { Data = new byte[size] };
         }
 
-        public int Length => _state.Position;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int size = Marshal.SizeOf<T>();
@@ -67,8 +65,6 @@ namespace Unity.Netcode
         {
             _state = new ByteCursor { Data = buffer };
         }
-
-        public int Length => _state.Data.Length;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {

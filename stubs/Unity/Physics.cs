@@ -14,8 +14,6 @@ namespace UnityEngine
     {
         Force = 0,
         Acceleration = 5,
-        Impulse = 1,
-        VelocityChange = 2,
     }
 
     public class Collider : Component
@@ -76,7 +74,6 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (mode == ForceMode.Acceleration) velocity += force * Time.fixedDeltaTime;
-            else if (mode == ForceMode.VelocityChange) velocity += force;
         }
     }
 
@@ -97,7 +94,6 @@ namespace UnityEngine
         }
 
         public Collider collider { get; }
-        public GameObject gameObject => collider.gameObject;
         public int contactCount => _contacts.Length;
         public ContactPoint GetContact(int index) => _contacts[index];
     }

@@ -29,7 +29,6 @@ namespace UnityEngine
         }
 
         public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
 
         public virtual Vector3 localPosition
         {
