@@ -92,19 +92,19 @@ namespace LanleVo.LuckyBlocks
         /// touching a block. Skips the block checks so it works anywhere.</summary>
         public static void DebugGrant(int playerIndex)
         {
-            // Block id 0 passes ServerTouch's check even when no block is found, so the grant
-            // happens without a block.
-            if (IsServer) ServerTouch(0, playerIndex);
+            // Only this host-side call may skip the block check, so the grant happens without a
+            // block; a touch from the network always needs one.
+            if (IsServer) ServerTouch(0, playerIndex, true);
         }
 
         /// <summary>Host-side. Ignores blocks that are recovering or already taken.</summary>
-        private static void ServerTouch(ulong blockId, int playerIndex)
+        private static void ServerTouch(ulong blockId, int playerIndex, bool anywhere = false)
         {
             var block = LuckyBlock.Find(blockId);
             var p = FindPlayer(playerIndex);
-            // A missing player always stops the touch; a missing block stops it only for a nonzero
-            // id.
-            if (p == null || (block == null && blockId != 0)) return;
+            // A missing player always stops the touch; a missing block stops it unless DebugGrant
+            // asked for a grant anywhere.
+            if (p == null || (block == null && !anywhere)) return;
 
             // The host reads its own setting and sends it with the grant, so every machine uses
             // the host's respawn time.

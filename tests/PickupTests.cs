@@ -72,6 +72,11 @@ namespace LuckyBlocks.Tests
 
                     s.Frames(4.3f);
                     Assert.True(Shown(block));
+                    var noBlock = new FastBufferWriter(32, Allocator.Temp);
+                    noBlock.WriteValueSafe(0UL);
+                    noBlock.WriteValueSafe(1);
+                    Messages(s).Deliver("LuckyBlocks.Touch.v1", 1, noBlock.ToArray());
+                    Assert.Single(Messages(s).Outbox);
                     Touch(s, s.Players[1]);
                     Assert.Equal(2, Messages(s).Outbox.Count);
                 }
