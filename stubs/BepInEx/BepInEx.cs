@@ -63,8 +63,6 @@ namespace BepInEx
     /// <summary>The loader's part: starts the plugins found in the given assemblies.</summary>
     public static class Chainloader
     {
-        public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
-
         public static GameObject ManagerObject { get; private set; }
 
         public static void Load(string root, params Assembly[] assemblies)
@@ -99,7 +97,7 @@ namespace BepInEx
                     return;
                 }
                 log.LogInfo($"Loading [{info.Name} {info.Version}]");
-                Plugins.Add((BaseUnityPlugin)ManagerObject.AddComponent(type));
+                ManagerObject.AddComponent(type);
                 loaded.Add(guid);
             }
 

@@ -60,19 +60,12 @@ namespace UnityEngine
         StopEmitting = 1,
     }
 
-    public struct Bounds
-    {
-        public Vector3 center;
-        public Vector3 size;
-    }
-
     public sealed class Mesh : Object
     {
         public IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get; private set; } = new Vector3[0];
         public Vector3[] normals { get; private set; } = new Vector3[0];
         public int[] triangles { get; private set; } = new int[0];
-        public Bounds bounds { get; private set; }
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
@@ -83,16 +76,9 @@ namespace UnityEngine
 
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
 
+        /// <summary>Nothing is drawn, so nothing culls by bounds.</summary>
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0)
-            {
-                bounds = default;
-                return;
-            }
-            var min = new Vector3(vertices.Min(v => v.x), vertices.Min(v => v.y), vertices.Min(v => v.z));
-            var max = new Vector3(vertices.Max(v => v.x), vertices.Max(v => v.y), vertices.Max(v => v.z));
-            bounds = new Bounds { center = (min + max) * 0.5f, size = max - min };
         }
     }
 
