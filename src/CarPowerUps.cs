@@ -599,8 +599,8 @@ namespace LanleVo.LuckyBlocks
                 // A short grace period so a second hit in the same moment does not kill.
                 _immuneUntil = Time.time + 1.25f;
                 PopBubble();
-                // Fx code 1 tells others to pop the bubble on their copy; RemoteFx handles it.
-                Net.SendFx(Player.playerIndex.Value, 1);
+                // FxShieldPop tells others to pop the bubble on their copy; RemoteFx handles it.
+                Net.SendFx(Player.playerIndex.Value, Net.FxShieldPop);
                 Plugin.Verbose(Player.DisplayNameRaw + "'s Bubble Wrap took the hit.");
                 return true;
             }
@@ -609,8 +609,8 @@ namespace LanleVo.LuckyBlocks
 
         public void RemoteFx(byte fx)
         {
-            // Only code 1 is handled; other codes do nothing.
-            if (fx == 1) { HasShield = false; PopBubble(); }
+            // Only FxShieldPop is handled; other codes do nothing.
+            if (fx == Net.FxShieldPop) { HasShield = false; PopBubble(); }
         }
 
         private void PopBubble()
