@@ -183,7 +183,7 @@ namespace LanleVo.LuckyBlocks
             if (prev == GameManager.GameState.Racing)
             {
                 // Per-round power-up state and butter pats end with the race they belonged to.
-                foreach (var pu in new System.Collections.Generic.List<CarPowerUps>(CarPowerUps.All)) pu.EndRound();
+                foreach (var pu in new List<CarPowerUps>(CarPowerUps.All)) pu.EndRound();
                 Butter.Clear();
             }
             // A Lobby-to-Racing start needs no second reset, because entering Lobby has already

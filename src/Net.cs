@@ -268,7 +268,7 @@ namespace LanleVo.LuckyBlocks
             if (attacker == null) return;
 
             // With no contact points the normal falls back to zero.
-            var normal = (object)collision != null && collision.contactCount > 0
+            var normal = collision != null && collision.contactCount > 0
                 ? collision.GetContact(0).normal : Vector3.zero;
             CarPowerUps.For(__instance.player)?.OnBumpedBy(attacker, normal);
         }

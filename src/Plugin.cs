@@ -175,7 +175,7 @@ namespace LanleVo.LuckyBlocks
         /// ToDictionary throws on a duplicate Kind, so a repeated table entry fails the first time
         /// this class is used.
         /// </summary>
-        private static readonly Dictionary<PowerUpKind, PowerUpDef> ByKind = new List<PowerUpDef>(All).ToDictionary(d => d.Kind, d => d);
+        private static readonly Dictionary<PowerUpKind, PowerUpDef> ByKind = All.ToDictionary(d => d.Kind, d => d);
         /// <summary>
         /// A single generator created once, used by every random roll.
         /// </summary>
