@@ -258,18 +258,18 @@ namespace LanleVo.LuckyBlocks
             var frame = new MeshBuilder();
             var bolts = new MeshBuilder();
             var edge = 0.64f;
-            // riseBolts = 2 * (0.64 - 0.15) + 0.04 = 1.02, so each edge bar ends at ±0.51. That is
+            // barLength = 2 * (0.64 - 0.15) + 0.04 = 1.02, so each edge bar ends at ±0.51. That is
             // 0.02 inside the corner cubes, which span 0.49 to 0.79 from the centre (0.64 ± 0.15).
-            var riseBolts = 2f * (edge - 0.15f) + 0.04f;
+            var barLength = 2f * (edge - 0.15f) + 0.04f;
             // Each of the four (sx, sy) pairs gives one bar along each axis, making the cube's
             // twelve edges.
             foreach (var sx in new[] { -edge, edge })
             {
                 foreach (var sy in new[] { -edge, edge })
                 {
-                    frame.ChamferBox(new Vector3(0f, sx, sy), new Vector3(riseBolts, Bar, Bar), 0.045f);
-                    frame.ChamferBox(new Vector3(sx, 0f, sy), new Vector3(Bar, riseBolts, Bar), 0.045f);
-                    frame.ChamferBox(new Vector3(sx, sy, 0f), new Vector3(Bar, Bar, riseBolts), 0.045f);
+                    frame.ChamferBox(new Vector3(0f, sx, sy), new Vector3(barLength, Bar, Bar), 0.045f);
+                    frame.ChamferBox(new Vector3(sx, 0f, sy), new Vector3(Bar, barLength, Bar), 0.045f);
+                    frame.ChamferBox(new Vector3(sx, sy, 0f), new Vector3(Bar, Bar, barLength), 0.045f);
                 }
             }
 
@@ -300,7 +300,7 @@ namespace LanleVo.LuckyBlocks
             // On every face: a border around the opening, corner gussets and bolts, and the question mark
             // with a dark rim behind it.
             var rim = new MeshBuilder();
-            var questionLighting = new MeshBuilder();
+            var glyph = new MeshBuilder();
             foreach (var n in Faces)
             {
                 // The helper axis is forward for the top and bottom faces, where crossing n with
@@ -340,13 +340,13 @@ namespace LanleVo.LuckyBlocks
                 // lies 0.03 out, so the glyph sits 0.018 in front and the rim shows as a dark
                 // outline around it.
                 QuestionMark(rim, n, Face, 0.025f, 0.012f, 0.024f);
-                QuestionMark(questionLighting, n, Face, 0f, 0.03f, 0.024f);
+                QuestionMark(glyph, n, Face, 0f, 0.03f, 0.024f);
             }
 
             _frame = frame.ToMesh("LuckyBlock_Frame");
             _bolts = bolts.ToMesh("LuckyBlock_Bolts");
             _ink = rim.ToMesh("LuckyBlock_QuestionRim");
-            _glyph = questionLighting.ToMesh("LuckyBlock_Question");
+            _glyph = glyph.ToMesh("LuckyBlock_Question");
 
             // These effect meshes are built along with the block's, which is why the mesh
             // accessors below also call EnsureMeshes.
