@@ -531,7 +531,7 @@ internal sealed class Hud : MonoBehaviour
 			// Each spark's own heading and reach, so the eight of them don't move as one.
 			for (var i = 0; i < _sparks.Length; i++)
 			{
-				var a = i + Random.value * Roulette; // some spread around the title
+				var a = i + Random.value * 0.6f; // some spread around the title
 				var angle = a / _sparks.Length * 2f * Mathf.PI;
 				// The x component is stretched by 1.5, so the burst is wider than tall. Each spark
 				// travels 220 to 330 units.
@@ -591,7 +591,7 @@ internal sealed class Hud : MonoBehaviour
 			{
 				// Pops in from 0.3 of full size over the first 0.18 s, with the overshoot of
 				// Ui.BackOut.
-				sx = sy = scale * Mathf.LerpUnclamped(Exit, 1f, Ui.BackOut(t / 0.18f));
+				sx = sy = scale * Mathf.LerpUnclamped(0.3f, 1f, Ui.BackOut(t / 0.18f));
 			}
 
 			if (t > end)
@@ -608,14 +608,14 @@ internal sealed class Hud : MonoBehaviour
 
 			// --- the title: drops in with each roulette draw, slams in on the prize ---
 			const float cardY = 4f;
-			var m = cardY;
+			var nameY = cardY;
 			float popScale;
 			if (roulettePhase)
 			{
 				// Normalized so each draw's drop and shrink take 0.05 s from _lastTick.
 				var tick = (t - _lastTick) / 0.05f;
 				popScale = 1f + 0.1f * (1f - Mathf.Clamp01(tick));
-				m = cardY + 26f * (1f - Ui.EaseOut(tick));
+				nameY = cardY + 26f * (1f - Ui.EaseOut(tick));
 				_name.alpha = 0.85f;
 			}
 			else
@@ -626,7 +626,7 @@ internal sealed class Hud : MonoBehaviour
 			}
 
 			_nameRt.localScale = Vector3.one * popScale;
-			_nameRt.anchoredPosition = new Vector2(0f, m);
+			_nameRt.anchoredPosition = new Vector2(0f, nameY);
 			// After the slam the title wobbles by up to 4 degrees, fading to still over 0.3 s.
 			_nameRt.localRotation = Quaternion.Euler(0f, 0f, _slammed && f < Exit ? Mathf.Sin(f * 40f) * 4f * (1f - f / Exit) : 0f);
 
@@ -650,9 +650,9 @@ internal sealed class Hud : MonoBehaviour
 
 			// --- the flash and the sparks burst the instant the title slams in ---
 			var spread = _slammed ? Mathf.Clamp01(f / 0.35f) : 1f;
-			var spread2 = 1f + 3.2f * Ui.EaseOut(spread);
-			_flash.localScale = new Vector3(spread2, spread2 * 0.4f, 1f);
-			_flashShape.color = new Color(1f, 1f, 1f, _slammed ? Roulette * (1f - spread) * (1f - spread) : 0f);
+			var flashScale = 1f + 3.2f * Ui.EaseOut(spread);
+			_flash.localScale = new Vector3(flashScale, flashScale * 0.4f, 1f);
+			_flashShape.color = new Color(1f, 1f, 1f, _slammed ? 0.6f * (1f - spread) * (1f - spread) : 0f);
 
 			for (var i = 0; i < _sparks.Length; i++)
 			{
