@@ -63,12 +63,16 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public IndexFormat indexFormat { get; set; }
-        public Vector3[] vertices { get; private set; } = new Vector3[0];
-        public Vector3[] normals { get; private set; } = new Vector3[0];
         public int[] triangles { get; private set; } = new int[0];
 
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        /// <summary>Nothing is drawn, so only the triangle list is kept.</summary>
+        public void SetVertices(List<Vector3> v)
+        {
+        }
+
+        public void SetNormals(List<Vector3> n)
+        {
+        }
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
